@@ -14,7 +14,7 @@ namespace Weltano.Pki
     /// 2.		内存申请和释放
     /// 3.		错误处理
     /// </summary>
-    internal class InteropHelper
+    internal partial class InteropHelper
     {
         #region 字符串转换 .Net下string与基础库统一使用的UTF8字符串的转换
         /// <summary>

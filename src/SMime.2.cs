@@ -245,7 +245,7 @@ namespace Weltano.Pki
 
         public string GetBody()
         {
-            return InteropHelper.WeltanoPKIMsgMimeGetBody(this.handle);
+            return InteropHelper.WeltanoPKIMsgMimeGetBody(this.handle, "UTF-8");
         }
 
         public string GetBoundary()
@@ -253,7 +253,7 @@ namespace Weltano.Pki
             return InteropHelper.WeltanoPKIMsgMimeGetBoundary(this.handle);
         }
 
-        public SMime[] GetSubEntity()
+        public Smime[] GetSubEntity()
         {
             return InteropHelper.WeltanoPKIMsgMimeGetSubEntity(this.handle);
         }

@@ -1,0 +1,14 @@
+namespace Weltano.Pki
+{
+    using System;
+    using System.Runtime.InteropServices;
+
+    /// <summary>
+    /// Parameter block passed to the native library.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    internal struct FF1Param
+    {
+        public IntPtr tweak;
+    }
+}

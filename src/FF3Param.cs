@@ -1,0 +1,12 @@
+namespace Weltano.Pki
+{
+    using System.Runtime.InteropServices;
+
+    /// <summary>
+    /// Parameter block passed to the native library.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    internal struct FF3Param
+    {
+    }
+}

@@ -1,0 +1,16 @@
+namespace Weltano.Pki
+{
+    using System;
+    using System.Runtime.InteropServices;
+
+    /// <summary>
+    /// Parameter block passed to the native library.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    internal struct GenECCParam
+    {
+        public int curve;
+        public int temp;
+        public IntPtr reserve;
+    }
+}

@@ -1,0 +1,17 @@
+namespace Weltano.Pki
+{
+    using System;
+    using System.Runtime.InteropServices;
+
+    /// <summary>
+    /// Parameter block passed to the native library.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    internal struct PKCS5PBKDFParam
+    {
+        public int hashalgo;
+        public IntPtr salt;
+        public int saltlen;
+        public int iter;
+    }
+}

@@ -1,0 +1,15 @@
+namespace Weltano.Pki
+{
+    using System.Runtime.InteropServices;
+
+    /// <summary>
+    /// Parameter block passed to the native library.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    internal struct PSSParam
+    {
+        public int hashalgo;
+        public int mgfalgo;
+        public int saltlen;
+    }
+}

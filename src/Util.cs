@@ -1,0 +1,13 @@
+namespace Weltano.Pki
+{
+    public static class Util
+    {
+        /// <summary>
+        /// The native library's last error code.
+        /// </summary>
+        public static int GetLastError()
+        {
+            return Interop.WeltanoPKIGetLastError();
+        }
+    }
+}
