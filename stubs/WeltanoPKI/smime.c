@@ -312,6 +312,16 @@ static CMS_ContentInfo *body_cms(const mime_t *m)
     return p ? d2i_CMS_ContentInfo(NULL, &p, m->bodylen) : NULL;
 }
 
+/* Copies a memory BIO's bytes into a block that WeltanoPKICryptoFreeMemory frees. */
+static void bio_copy(BIO *bio, unsigned char **buf, int *len)
+{
+    char *data;
+    long n = BIO_get_mem_data(bio, &data);
+    *buf = malloc(n > 0 ? n : 1);
+    memcpy(*buf, data, n);
+    *len = (int)n;
+}
+
 /* A basic entity carrying DER in base64, as an S/MIME part. */
 static mime_t *cms_part(const char *type, const char *smimeType, const char *file,
     CMS_ContentInfo *cms)
@@ -393,11 +403,7 @@ static int smime_verify(mime_t *m, X509 *want, int *detached, unsigned char **tb
     X509 *first = signers && sk_X509_num(signers) > 0 ? sk_X509_value(signers, 0) : NULL;
     int ret = first && (!want || !X509_cmp(first, want)) ? WPKI_OK : WPKI_ERR_CRYPTO;
     if (ret == WPKI_OK) {
-        char *data;
-        long n = BIO_get_mem_data(out, &data);
-        *tbs = malloc(n > 0 ? n : 1);
-        memcpy(*tbs, data, n);
-        *tbsLen = (int)n;
+        bio_copy(out, tbs, tbsLen);
         *detached = kind == SIGNED_DETACHED;
         X509_up_ref(first);
         *signer = first;
@@ -460,13 +466,8 @@ static int cms_decrypt(mime_t *m, EVP_PKEY *key, X509 *cert, unsigned char **buf
     CMS_ContentInfo *cms = body_cms(m);
     BIO *out = BIO_new(BIO_s_mem());
     int ok = cms && CMS_decrypt(cms, key, cert, NULL, out, CMS_BINARY);
-    if (ok) {
-        char *data;
-        long n = BIO_get_mem_data(out, &data);
-        *buf = malloc(n > 0 ? n : 1);
-        memcpy(*buf, data, n);
-        *bufLen = (int)n;
-    }
+    if (ok)
+        bio_copy(out, buf, bufLen);
     BIO_free(out);
     CMS_ContentInfo_free(cms);
     ERR_clear_error();

@@ -129,9 +129,11 @@ namespace Weltano.Pki.Tests
 
                     Assert.True(encrypted.IsEncrypt());
                     EnvelopedData key;
-                    byte[] clear = encrypted.Decrypt(Device.FindDevice(0, "", 0), out key);
+                    using (Device device = Device.FindDevice(0, "", 0))
+                    {
+                        Assert.Equal(received.Encode(), encrypted.Decrypt(device, out key));
+                    }
                     key.Dispose();
-                    Assert.Equal(received.Encode(), clear);
                 }
             }
         }
