@@ -4,7 +4,8 @@ namespace Weltano.Pki
     using System.Runtime.ConstrainedExecution;
 
     /// <summary>
-    /// Owns one native certificate handle. Only Dispose() releases it.
+    /// Owns one native certificate handle. Dispose() releases it,
+    /// or the finalizer through Dispose(false).
     /// </summary>
     public class Certificate : CriticalFinalizerObject, IDisposable
     {
@@ -56,15 +57,12 @@ namespace Weltano.Pki
             {
                 return;
             }
-            if (disposing)
+            if (handle != IntPtr.Zero)
             {
-                if (handle != IntPtr.Zero)
-                {
-                    Interop.WeltanoPKICertFreeCert(handle);
-                    handle = IntPtr.Zero;
-                }
-                disposed = true;
+                Interop.WeltanoPKICertFreeCert(handle);
+                handle = IntPtr.Zero;
             }
+            disposed = true;
         }
     }
 }

@@ -4,7 +4,8 @@ namespace Weltano.Pki
     using System.Runtime.ConstrainedExecution;
 
     /// <summary>
-    /// Owns one native crypto device handle. Only Dispose() releases it.
+    /// Owns one native crypto device handle. Dispose() releases it,
+    /// or the finalizer through Dispose(false).
     /// </summary>
     public class Device : CriticalFinalizerObject, IDisposable
     {
@@ -44,15 +45,12 @@ namespace Weltano.Pki
             {
                 return;
             }
-            if (disposing)
+            if (handle != IntPtr.Zero)
             {
-                if (handle != IntPtr.Zero)
-                {
-                    Interop.WeltanoPKICryptoFreeDevice(handle);
-                    handle = IntPtr.Zero;
-                }
-                disposed = true;
+                Interop.WeltanoPKICryptoFreeDevice(handle);
+                handle = IntPtr.Zero;
             }
+            disposed = true;
         }
 
         /// <summary>

@@ -16,9 +16,9 @@ namespace Weltano.Pki
 			// Builds a UTC string as yyyyMMddHHmmss followed by an optional fraction and 'Z'. For
 			// example, 02:05:07.250 local time becomes "...020507.25Z" after conversion to UTC.
 			System.DateTime t = time.ToUniversalTime();
-			// The check runs on the converted UTC value. Either extreme means "no time" and yields
-			// null.
-			if (t == System.DateTime.MaxValue || t == System.DateTime.MinValue)
+			// The check runs on the value as given, since converting can move it off either
+			// extreme. Either extreme means "no time" and yields null.
+			if (time == System.DateTime.MaxValue || time == System.DateTime.MinValue)
 			{
 				return null;
 			}

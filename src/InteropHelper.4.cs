@@ -1047,8 +1047,8 @@ namespace Weltano.Pki
         }
 
         /// <summary>
-        /// Only the first count entries are freed in the finally block. If count is smaller than
-        /// items.Length, any remaining converted buffers are not freed by this loop.
+        /// Only the first count entries are encoded, but the finally block frees every converted
+        /// buffer, including those beyond count.
         /// </summary>
         internal static byte[] WeltanoPKIEncodeSetOf(byte[][] items, int[] itemsLen, int count)
         {
@@ -1075,7 +1075,7 @@ namespace Weltano.Pki
             }
             finally
             {
-                for (int i = 0; i < itemCount; i++)
+                for (int i = 0; i < itemsArray.Length; i++)
                 {
                     Interop.WeltanoPKICryptoFreeMemory(itemsArray[i]);
                 }

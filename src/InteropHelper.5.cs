@@ -988,9 +988,6 @@ namespace Weltano.Pki
 
 			int ret;
 			if (offset == 0) {
-				// The first argument differs between the two branches (6 when the caller's array
-				// is passed as is, 5 for the copied slice); both feed the same key buffer of
-				// keyLen bytes.
 				ret = Interop.WeltanoPKIKDF(6, ref param,
 					data, length, keyLen, pKey);
 			}
@@ -998,7 +995,7 @@ namespace Weltano.Pki
 				byte[] buf = new byte[length];
 				Array.Copy(data, offset, buf, 0, length);
 
-				ret = Interop.WeltanoPKIKDF(5, ref param,
+				ret = Interop.WeltanoPKIKDF(6, ref param,
 					buf, length, keyLen, pKey);
 			}
 

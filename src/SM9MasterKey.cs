@@ -4,7 +4,8 @@ namespace Weltano.Pki
     using System.Runtime.ConstrainedExecution;
 
     /// <summary>
-    /// Owns one native SM9 master key handle. Only Dispose() releases it.
+    /// Owns one native SM9 master key handle. Dispose() releases it,
+    /// or the finalizer through Dispose(false).
     /// </summary>
     public class SM9MasterKey : CriticalFinalizerObject, IDisposable
     {
@@ -44,15 +45,12 @@ namespace Weltano.Pki
             {
                 return;
             }
-            if (disposing)
+            if (handle != IntPtr.Zero)
             {
-                if (handle != IntPtr.Zero)
-                {
-                    Interop.weltano_sm9_masterkey_free(handle);
-                    handle = IntPtr.Zero;
-                }
-                disposed = true;
+                Interop.weltano_sm9_masterkey_free(handle);
+                handle = IntPtr.Zero;
             }
+            disposed = true;
         }
     }
 }

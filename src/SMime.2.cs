@@ -87,18 +87,15 @@ namespace Weltano.Pki
             if (this.disposed)
                 return;
             
-            if (disposing)
+            if (this.handle != IntPtr.Zero)
             {
-                if (this.handle != IntPtr.Zero)
-                {
-                    Weltano.Pki.Interop.WeltanoPKIMsgFreeMime(this.handle);
-                    // Zeroing the handle after freeing it keeps a later call from freeing it
-                    // twice.
-                    this.handle = IntPtr.Zero;
-                }
-
-                this.disposed = true;
+                Weltano.Pki.Interop.WeltanoPKIMsgFreeMime(this.handle);
+                // Zeroing the handle after freeing it keeps a later call from freeing it
+                // twice.
+                this.handle = IntPtr.Zero;
             }
+
+            this.disposed = true;
 
             return;
         }

@@ -4,7 +4,8 @@ namespace Weltano.Pki
     using System.Runtime.ConstrainedExecution;
 
     /// <summary>
-    /// Owns one native signed data handle. Only Dispose() releases it.
+    /// Owns one native signed data handle. Dispose() releases it,
+    /// or the finalizer through Dispose(false).
     /// </summary>
     public class SignedData : CriticalFinalizerObject, IDisposable
     {
@@ -53,15 +54,12 @@ namespace Weltano.Pki
             {
                 return;
             }
-            if (disposing)
+            if (handle != IntPtr.Zero)
             {
-                if (handle != IntPtr.Zero)
-                {
-                    Interop.WeltanoPKIMsgFreeSignedData(handle);
-                    handle = IntPtr.Zero;
-                }
-                disposed = true;
+                Interop.WeltanoPKIMsgFreeSignedData(handle);
+                handle = IntPtr.Zero;
             }
+            disposed = true;
         }
 
         /// <summary>

@@ -7,8 +7,7 @@ namespace Weltano.Pki
     using System.Text;
 
     /// <summary>
-    /// Owns one native MIME handle. Only Dispose() releases it. The finalizer calls Dispose(false),
-    /// which leaves the handle and the disposed flag untouched.
+    /// Owns one native MIME handle. Dispose() releases it, or the finalizer through Dispose(false).
     /// </summary>
     public class Smime : CriticalFinalizerObject, IDisposable
     {
@@ -78,15 +77,12 @@ namespace Weltano.Pki
             {
                 return;
             }
-            if (disposing)
+            if (handle != IntPtr.Zero)
             {
-                if (handle != IntPtr.Zero)
-                {
-                    Interop.WeltanoPKIMsgFreeMime(handle);
-                    handle = IntPtr.Zero;
-                }
-                disposed = true;
+                Interop.WeltanoPKIMsgFreeMime(handle);
+                handle = IntPtr.Zero;
             }
+            disposed = true;
         }
 
         public void AddHeader(int pos, string header)

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using System.Text;
 using Weltano.Pki;
 using Xunit;
@@ -119,6 +121,45 @@ namespace Weltano.Pki.Tests
                 Assert.Equal("body", mime.GetBody());
                 Assert.Throws<PkiException>(() => new SMime(Encoding.ASCII.GetBytes("no colon\r\n\r\n")));
             }
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        struct MallInfo2
+        {
+            public nuint arena, ordblks, smblks, hblks, hblkhd, usmblks, fsmblks, uordblks, fordblks, keepcost;
+        }
+
+        [DllImport("libc")]
+        static extern MallInfo2 mallinfo2();
+
+        static long NativeBytesInUse()
+        {
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            GC.Collect();
+            MallInfo2 info = mallinfo2();
+            return (long)(info.uordblks + info.hblkhd);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static void ParseWithoutDispose(byte[] source)
+        {
+            for (int i = 0; i < 16; i++)
+            {
+                new Smime(source).GetBodyData();
+                new SMime(source).GetBody();
+            }
+        }
+
+        [Fact]
+        public void FreesParsedEntitiesThatAreNotDisposed()
+        {
+            byte[] source = Encoding.ASCII.GetBytes("Subject: big\r\n\r\n" + new string('x', 1 << 20));
+            ParseWithoutDispose(source);
+            long before = NativeBytesInUse();
+            ParseWithoutDispose(source);
+            // 32 entities of a megabyte each would stay if the finalizers did not free them.
+            Assert.True(NativeBytesInUse() - before < (8 << 20));
         }
 
         [Fact]
